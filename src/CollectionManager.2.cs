@@ -10,11 +10,8 @@
  */
 using System;
 using System.Threading.Tasks;
-using Torritix.TechHub.Common.Attributes;
-using Torritix.TechHub.Common.PluginInterfaces;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
-using Torritix.TechHub.Sdk.Common_NET;
 using System.Collections.Generic;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using System.Collections.Concurrent;
@@ -22,7 +19,6 @@ using Torritix.TechHub.Common.Utilities.Helpers;
 using Torritix.TechHub.Instrumentation.CollectionManager.Interfaces;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
-using Torritix.TechHub.Sdk.Common.Utilities.ImportExport;
 using Torritix.TechHub.Sdk.Metadata;
 using System.Linq;
 using System.Threading;

@@ -1,14 +1,8 @@
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
-using Torritix.TechHub.Configuration;
 using Torritix.TechHub.Metadata;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Diagnostics;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Extensibility;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.MessageBusIntegration;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Transformations;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using System.Runtime.CompilerServices;
-using DtpClientPayload = Torritix.TechHub.Sdk.Common.PluginInterfaces.MessageBusIntegration.DTPClientPayload;
 
 namespace Torritix.TechHub.Instrumentation.CollectionManager;
 
@@ -130,7 +124,7 @@ public partial class CollectionManager
                 case CollectionReason.OnDemand:
                 default:
                     throw new NotImplementedException(
-                        $"There is no default / on-demand mechanism defined within {nameof(FulfillRequest)}. On-demand collection should be triggered through the {nameof(CollectionRequest.CollectDatatypeAsync)} method.");
+                        $"There is no default / on-demand mechanism defined within {nameof(FulfillRequest)}. On-demand collection should be triggered through the {nameof(CollectionRequest.FulfillAsync)} method.");
             }
         }
 

@@ -4,14 +4,9 @@ using Torritix.TechHub.DataManager.Interfaces;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Diagnostics;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Extensibility;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.MessageBusIntegration;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Transformations;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Newtonsoft.Json;
-using DtpClientPayload = Torritix.TechHub.Sdk.Common.PluginInterfaces.MessageBusIntegration.DTPClientPayload;
 
 namespace Torritix.TechHub.Instrumentation.CollectionManager;
 

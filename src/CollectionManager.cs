@@ -5,31 +5,27 @@
  * agent's plugin manager, proxy plugins are left out, and duplicates by plugin ID are dropped. A
  * small record holds the three IDs that identify a collection request.
  */
+using System.Collections.Concurrent;
 using System.Text.Json;
 using Torritix.Client.Framework.Agent;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
-using Torritix.Client.Framework.Common.Registry;
-using Torritix.Client.Framework.Exceptions;
 using Torritix.Client.Framework.Interfaces;
-using Torritix.TechHub.Common.Attributes;
 
-using Torritix.TechHub.Common.Datatypes;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
-using Torritix.TechHub.Common.Utilities;
 using Torritix.TechHub.Common.Utilities.Extensions;
 
 using Torritix.TechHub.DataManager.Interfaces;
 
 using Torritix.TechHub.Instrumentation.CollectionManager.Interfaces;
+using Torritix.TechHub.Metadata;
+using Torritix.TechHub.Plugins.CommonPlatformServices.Interfaces;
 
-using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Common.Utilities.Concurrency;
-using Torritix.TechHub.Sdk.Common.Utilities.Files.OSFilesystem;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Torritix.TechHub.Sdk.Exceptions;
@@ -103,5 +99,46 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
         /// The values that identify a collection request: the client app, the datatype and the item.
         /// </summary>
         private record CollectionRequestArguments(ClientAppId ClientAppId, DatatypeId DatatypeId, ItemId itemId);
+
+        private readonly IDtpLog _log = new DtpLog(nameof(CollectionManager));
+
+        /// <summary>The client app that event-driven collections are saved for.</summary>
+        private readonly ClientAppId _eventAppId = new("CollectionManager.Event");
+
+        /// <summary>The client app of the default requests of active long-cooked datatypes.</summary>
+        private readonly ClientAppId _defaultAppId = new("CollectionManager.Default");
+
+        private CancellationTokenSource _tokenSource = new();
+        private InitializationNotificationSupport _notificationSupport = new();
+        private Scheduler? _scheduler;
+        private bool _schedulerInitialized;
+
+        private IDataManager? _instrumentationDm;
+        private ICommonPlatformServices? _cps;
+        private ISecureFileStorePlugin? _secureFileStore;
+        private DatatypeCollectionRestrictions _datatypeCollectionRestrictions = null!;
+        private TimeSpan _retentionDuration;
+
+        /// <summary>Guards each datatype's state: collections read it, state changes write it.</summary>
+        private readonly KeyedReaderWriterLock<DatatypeId> _datatypeStatesAccess = new();
+
+        /// <summary>Whether the default request of each datatype is in the scheduler.</summary>
+        private readonly ConcurrentDictionary<DatatypeId, bool> _defaultsSubmitted = new();
+
+        /// <summary>When each client last collected each datatype and item on demand.</summary>
+        private readonly ConcurrentDictionary<CollectionRequestArguments, DateTimeOffset> _collectionDateTimeMap = new();
+
+        /// <summary>The last items collected of each datatype, kept by <see cref="_updateDatatypeCache"/>.</summary>
+        private readonly ConcurrentDictionary<DatatypeId, List<ICollectionDatatypeItem>> _datatypeCache = new();
+
+        private readonly Action<DatatypeId, List<ICollectionDatatypeItem>> _updateDatatypeCache;
+
+        /// <summary>Value changes that came before the scheduler was up, to replay after.</summary>
+        private readonly Lazy<List<(object Sender, DatatypeValueChangedArg Args)>> _earlyDatatypeValueChangedEvents = new();
+
+        public CollectionManager()
+        {
+            _updateDatatypeCache = (datatypeId, items) => _datatypeCache[datatypeId] = items;
+        }
     }
 }

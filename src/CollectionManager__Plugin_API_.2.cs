@@ -1,29 +1,16 @@
 using Torritix.Client.Framework.Agent;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
-using Torritix.Client.Framework.Common.Timing;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.TechHub.Common;
-using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.ConfigurationProfiles;
-using Torritix.TechHub.Common.PluginInterfaces;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
-using Torritix.TechHub.Common.Utilities;
 using Torritix.TechHub.Common.Utilities.Extensions;
-using Torritix.TechHub.Exceptions;
-using Torritix.TechHub.Handler.RouteBuilders;
 using Torritix.TechHub.Instrumentation.CollectionManager.Interfaces;
-using Torritix.TechHub.Instrumentation.DataManager;
-using Torritix.TechHub.Instrumentation.DataManager.Interfaces;
 using Torritix.TechHub.Metadata;
-using Torritix.TechHub.Sdk.CollectionManagerHandler;
-using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Utilities.Comparers;
-using Torritix.TechHub.Sdk.Common.Utilities;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
@@ -39,6 +26,34 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
     /// </summary>
     public sealed partial class CollectionManager : BaseMetadataAggregator<ICollector, ICollectionDatatypeMetadata>, ICollectionManager, IDatatypeStateManagement
     {
+        /// <summary>
+        /// Raised after a datatype's state has changed, before its collector is told.
+        /// </summary>
+        public event EventHandler<DatatypeStateChangedEventArgs>? DatatypeStateChanged;
+
+        /// <summary>
+        /// Sets a datatype's state on behalf of a caller with the given role.
+        /// </summary>
+        public async Task SetDatatypeStateAsync(DatatypeId datatypeId, DatatypeState state, UserRole role, CancellationToken cancellationToken)
+        {
+            await _notificationSupport.WaitForStartAsync(cancellationToken);
+
+            await SetDatatypeStateInternalAsync(datatypeId, state, role, cancellationToken);
+        }
+
+        /// <summary>
+        /// Gets the metadata of a datatype that a started collector owns.
+        /// </summary>
+        public Task<ICollectionDatatypeMetadata> GetDatatypeMetadataAsync(DatatypeId datatypeId, CancellationToken ct)
+        {
+            return Task.FromResult(GetMetadata(datatypeId) ?? throw new ArgumentException($"No datatype with ID {datatypeId} is defined.", nameof(datatypeId)));
+        }
+
+        /// <summary>
+        /// Waits until the plug-in has started: its collectors, datatype states and scheduler are up.
+        /// </summary>
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => _notificationSupport.WaitForStartAsync(cancellationToken);
+
         /// <summary>
         /// Handles state change by sending default collection requests and processing previously submitted collection requests
         /// </summary>
@@ -363,6 +378,8 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
         {
             RegisterPluginsAndMetadata(plugins);
 
+            ThrowIfDuplicateDatatypes([.. AvailableDatatypeMetadata]);
+
             // Handle change events
 
             StartedPlugins.ForEach(p => { p.DatatypeValueChanged += OnDatatypeValueChanged; });
@@ -389,7 +406,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 
             _log.Info($"{nameof(StartPlugins)}: Started {started.Count} plugins from {loaded.Count} loaded plugins.");
 
-            return started.ConvertAll(p => p as ICollector)!;
+            return GetCollectorPluginsFromRegistry(started);
         }
 
         private void InitializeDatatypeCollectionRestrictions()

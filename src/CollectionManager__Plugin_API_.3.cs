@@ -28,7 +28,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
         /// <summary>
         /// Scheduling interface
         /// </summary>
-        public interface IScheduler : IDisposable
+        public partial interface IScheduler : IDisposable
         {
             /// <summary>
             /// Submits a collection request to the scheduler

@@ -1,26 +1,22 @@
+using Torritix.Client.Framework.Agent;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Interfaces;
-using Torritix.Client.Framework.Interfaces.Services;
 using Torritix.TechHub.Common;
-using Torritix.TechHub.Common.Attributes;
-using Torritix.TechHub.Common.PluginInterfaces;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Common.Utilities.Extensions;
 using Torritix.TechHub.Common.Utilities.Helpers;
-using Torritix.TechHub.Configuration;
+using Torritix.TechHub.DataManager.Interfaces;
 using Torritix.TechHub.Instrumentation.CollectionManager.Interfaces;
 using Torritix.TechHub.Metadata;
+using Torritix.TechHub.Plugins.CommonPlatformServices.Interfaces;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Environment;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Exceptions;
-using Torritix.TechHub.Sdk.Metadata.Utilities;
-using Torritix.TechHub.Sdk.Metadata.Utilities.Exceptions;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -75,8 +71,176 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
             }
         }
 
+        /// <summary>
+        /// Starts the plug-in: its token source, notification support and scheduler, then the base
+        /// class's initialization, which <see cref="OnBaseInitializationStateChanged"/> follows.
+        /// </summary>
+        public override void Start()
+        {
+            _tokenSource = new CancellationTokenSource();
+            _notificationSupport = new InitializationNotificationSupport(() => _schedulerInitialized);
+            _scheduler = new Scheduler(_log, _updateDatatypeCache, _tokenSource.Token);
+
+            InitializationStateChanged += OnBaseInitializationStateChanged;
+            base.Start();
+        }
+
+        /// <summary>
+        /// Stops and disposes the scheduler and lets go of the collectors' events.
+        /// </summary>
+        public override void Stop()
+        {
+            StartedPlugins.ForEach(p => { p.DatatypeValueChanged -= OnDatatypeValueChanged; });
+            InitializationStateChanged -= OnBaseInitializationStateChanged;
+
+            _scheduler?.Stop();
+            _scheduler?.Dispose();
+            _tokenSource.Cancel();
+
+            base.Stop();
+        }
+
+        /// <summary>
+        /// Once the base class has initialized, takes the Data Manager, the Common Platform Services
+        /// and the secure file store from the agent's plug-in manager and, once the Data Manager has
+        /// initialized, starts collection.
+        /// </summary>
+        private void OnBaseInitialized(InitializationState state)
+        {
+            if (state != InitializationState.Initialized)
+            {
+                return;
+            }
+
+            var pluginManager = AgentInstance.Current.PluginManager;
+            _instrumentationDm = pluginManager.FindPluginsByType(typeof(IDataManager), PluginResolution.LoadedOnly).OfType<IDataManager>().FirstOrDefault()
+                                 ?? throw new PluginNotReadyException("The Data Manager has not been loaded");
+            _cps = pluginManager.FindPluginsByType(typeof(ICommonPlatformServices), PluginResolution.LoadedOnly).OfType<ICommonPlatformServices>().FirstOrDefault();
+            _secureFileStore = pluginManager.FindPluginsByType(typeof(ISecureFileStorePlugin), PluginResolution.LoadedOnly).OfType<ISecureFileStorePlugin>().FirstOrDefault();
+
+            if (_instrumentationDm is IInitializationNotificationSupport dataManagerInitialization)
+            {
+                dataManagerInitialization.WaitForStartAsync(_tokenSource.Token).Wait(_tokenSource.Token);
+            }
+
+            OnInstrumentationDataManagerInitializedAsync().GetAwaiter().GetResult();
+        }
+
         #endregion
         #region Request Processing
+        /// <summary>
+        /// Registers a client's collection request: validated, stored in the Data Manager and scheduled.
+        /// </summary>
+        public async Task<CollectionRequestId> RegisterCollectionRequestAsync(CollectionRequestData collectionRequest, CancellationToken cancellationToken)
+        {
+            await _notificationSupport.WaitForStartAsync(cancellationToken);
+
+            return await RegisterCollectionRequestInternalAsync(collectionRequest, DatabaseBehavior.Store, cancellationToken);
+        }
+
+        /// <summary>
+        /// Takes a client's requests for a datatype (and item) out of the scheduler, which stops
+        /// their collection; other clients' requests on the same datatype and item go on.
+        /// </summary>
+        public async Task CancelClientRequestAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, CancellationToken cancellationToken)
+        {
+            await _notificationSupport.WaitForStartAsync(cancellationToken);
+
+            _log.Info($"{nameof(CancelClientRequestAsync)}: Removing client app {clientAppId} requests for {DatatypeNameResolver.GetName(datatypeId)}.");
+            await _scheduler!.RemoveRequestsAsync(clientAppId, datatypeId, itemId, cancellationToken);
+        }
+
+        /// <summary>
+        /// Collects a datatype on demand and returns its items. A call that comes sooner than the
+        /// datatype's shortest collection interval after the client's last one answers with the
+        /// datatype's last collected items instead.
+        /// </summary>
+        public async Task<List<ICollectionDatatypeItem>> CollectDatatypeAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, CancellationToken cancellationToken)
+        {
+            await _notificationSupport.WaitForStartAsync(cancellationToken);
+
+            if (_datatypeCollectionRestrictions.IsRestricted(datatypeId))
+            {
+                throw new DatatypeCollectionRestrictionException($"{DatatypeNameResolver.GetName(datatypeId)} is currently {(_datatypeCollectionRestrictions.IsBlocked(datatypeId) ? "blocked" : "throttled")}");
+            }
+
+            if (await IsCollectionTooFrequentAsync(clientAppId, datatypeId, itemId, cancellationToken))
+            {
+                return _datatypeCache.TryGetValue(datatypeId, out var cachedItems) ? cachedItems : [];
+            }
+
+            var request = new CollectionRequest(this, new CollectionRequestData(clientAppId, datatypeId, itemId, CollectionReason.OnDemand));
+            try
+            {
+                return await request.FulfillAsync(cancellationToken);
+            }
+            finally
+            {
+                request.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Gets a client's request for a datatype and item (any item with <see cref="ItemId.All"/>).
+        /// </summary>
+        public async Task<ICollectionRequest> GetClientRequestAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, CancellationToken cancellationToken)
+        {
+            await _notificationSupport.WaitForStartAsync(cancellationToken);
+
+            return _scheduler!.GetClientRequest(clientAppId, datatypeId, itemId, cancellationToken);
+        }
+
+        /// <summary>
+        /// Gets all of a client's requests.
+        /// </summary>
+        public async Task<List<ICollectionRequest>> GetAllClientRequestsAsync(ClientAppId clientAppId, CancellationToken cancellationToken)
+        {
+            await _notificationSupport.WaitForStartAsync(cancellationToken);
+
+            return [.. _scheduler!.GetAllClientRequests(clientAppId, cancellationToken)];
+        }
+
+        /// <summary>
+        /// Whether a persisted request is by the user app for a datatype that is not resident, that
+        /// is, that no collector started by this plug-in owns. Such a request is not restored now,
+        /// and stays in the store for when its collector is here.
+        /// </summary>
+        private bool IsRequestByUserAppAndNotResident(CollectionRequestData request)
+            => request.ClientAppId == ClientAppId.User && GetMetadata(request.DatatypeId) is null;
+
+        /// <summary>
+        /// Whether a datatype is outside the bootstrap: no collector started at this start owns it,
+        /// so it has no state and cannot be scheduled.
+        /// </summary>
+        private bool IsDatatypeOutsideBootstrap(DatatypeId datatypeId)
+            => !AvailableDatatypeMetadata.Any(metadata => metadata.DatatypeId == datatypeId);
+
+        /// <summary>
+        /// Whether all the intervals a request asks for are in the bootstrap. Only a periodic request
+        /// asks for an interval; one that asks for none has none outside it.
+        /// </summary>
+        private static bool AreAllRequestedIntervalsInBootstrap(CollectionRequestData request)
+            => request.Reason != CollectionReason.Periodic;
+
+        /// <summary>
+        /// Removes persisted requests from the Data Manager's store.
+        /// </summary>
+        private async Task RemovePersistedRequestsAsync(List<CollectionRequestData> requests)
+        {
+            foreach (var request in requests)
+            {
+                try
+                {
+                    await _instrumentationDm!.DeleteCollectionRequestAsync(request.RequestId, _tokenSource.Token);
+                    _log.Info($"Removed the persisted request {request.RequestId} of client app {request.ClientAppId} for {DatatypeNameResolver.GetName(request.DatatypeId)}.");
+                }
+                catch (Exception ex)
+                {
+                    _log.Error($"Failed to remove the persisted request {request.RequestId}").Debug(request.DatatypeId, ex);
+                }
+            }
+        }
+
         private async Task LoadCollectionRequestsAsync(CancellationToken cancellationToken)
         {
             if (_instrumentationDm is null)
@@ -323,7 +487,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 			{
 				throw new DtpException($"Cannot call {nameof(SetDatatypeStateAsync)} before the collectors have been started.");
 			}
-			else if (GetMetadata(datatypeId) is not { } metadata)
+			if (GetMetadata(datatypeId) is not { } metadata)
 			{
 				throw new ArgumentException($"No metadata corresponds to id {nameof(datatypeId)}", nameof(datatypeId));
 			}
@@ -360,7 +524,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                 // stop/remove active requests if there is at least 1 active request
                 // disallow new requests until state change is resolved
                 // inform Agent of this metadata so that it knows it now need to collect and notify clients
-                if (metadata.Trigger == CollectionTrigger.OnDemand)
+                if (metadata.Trigger == CollectionTrigger.LongCooked)
                 {
                     await ControlRequestsAsync(metadata, state, cancellationToken);
                 }

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Common.Utilities.Extensions;
-using Torritix.TechHub.Configuration;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.Utilities.Concurrency;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
@@ -42,7 +41,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                     {
                         // Use this variation for removing ALL requests of a given
                         // {datatypeId, clientAppId, itemId}
-                        RemoveCollectionRequestsByDatatypeClientAppIdItemId(clientAppId, datatypeId, itemId);
+                        HandleRemoveCollectionRequests(clientAppId, datatypeId, itemId);
 
                         return;
                     }
@@ -50,14 +49,14 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                     if (clientAppId == null)
                     {
                         // Use this method to remove all collection requests of a given datatype
-                        RemoveCollectionRequestsByDatatypeItemId(datatypeId, itemId);
+                        HandleRemoveCollectionRequests(datatypeId, itemId);
 
                         return;
                     }
 
                     if (datatypeId == null)
                     {
-                        RemoveCollectionRequestsByClientAppIdItemId(clientAppId, itemId);
+                        HandleRemoveCollectionRequests(clientAppId, itemId);
 
                         return;
                     }
@@ -82,7 +81,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                     {
                         // Use this variation for removing ALL requests of a given
                         // {datatypeId, clientAppId, itemId}
-                        RemoveActiveCollectionRequestsByDatatypeClientAppIdItemId(clientAppId, datatypeId,
+                        HandleRemoveActiveCollectionRequests(clientAppId, datatypeId,
                             itemId);
 
                         return;
@@ -91,14 +90,14 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                     if (clientAppId == null)
                     {
                         // Use this method to remove all collection requests of a given datatype
-                        RemoveActiveCollectionRequestsByDatatypeItemId(datatypeId, itemId);
+                        HandleRemoveActiveCollectionRequests(datatypeId, itemId);
 
                         return;
                     }
 
                     if (datatypeId == null)
                     {
-                        RemoveActiveCollectionRequestsByClientAppIdItemId(clientAppId, itemId);
+                        HandleRemoveActiveCollectionRequests(clientAppId, itemId);
                     }
                 }
             }
@@ -117,7 +116,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                 {
                     if (clientAppId != null && datatypeId != null)
                     {
-                        RemoveCollectionOperationByDatatypeClientAppIdItemId(clientAppId,
+                        HandleRemoveCollectionOperations(clientAppId,
                             datatypeId, itemId);
 
                         return;
@@ -125,12 +124,12 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 
                     if (clientAppId != null)
                     {
-                        RemoveCollectionOperationsByClientAppId(clientAppId);
+                        HandleRemoveCollectionOperations(clientAppId);
 
                         return;
                     }
 
-                    RemoveCollectionOperationByDatatypeItemId(datatypeId, itemId);
+                    HandleRemoveCollectionOperations(datatypeId, itemId);
                 }
             }
 
@@ -150,25 +149,11 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                                cancellationToken))
                     {
                         request.GetRequestingAppIds = (_, itemId) =>
-                        {
-                            var keyOverload = new RequestKey(request.DatatypeId, itemId);
-
-                            return _collectionRequests.ContainsKey(keyOverload)
-                                ? _collectionRequests[keyOverload].Keys
-                                : (IEnumerable<ClientAppId>)new ClientAppId[] { };
-                        };
+                            HandleGetClientAppIdsByDatatypeId(request.DatatypeId, itemId);
 
                         _collectionRequests.AddOrUpdate(requestKey,
-                            _ => new Dictionary<ClientAppId, CollectionRequest>
-                            {
-                                { request.ClientAppId, request }
-                            },
-                            (_, existing) =>
-                            {
-                                existing[request.ClientAppId] = request;
-
-                                return existing;
-                            });
+                            _ => UpdateCollectionRequests(requestKey, request),
+                            (_, existing) => UpdateCollectionRequests(requestKey, request, existing));
                     }
                 }
                 catch (Exception e)

@@ -1,32 +1,19 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using Torritix.Client.Framework.Common.Annotations;
-using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
-using Torritix.TechHub.Configuration;
 using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.DataManager.Interfaces;
-using Torritix.TechHub.DataManager.Interfaces.Constants;
-using Torritix.TechHub.Exceptions;
 using Torritix.TechHub.Instrumentation.CollectionManager.Interfaces;
 using Torritix.TechHub.Metadata;
-using Torritix.TechHub.Sdk.Common.Constants;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Diagnostics;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.DtpEntityStructures;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.Extensibility;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces.MessageBusIntegration;
-using Torritix.TechHub.Sdk.Common.Properties;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Torritix.TechHub.Sdk.Exceptions;
 using Newtonsoft.Json;
-using Torritix.TechHub.Common.Services;
-using Torritix.TechHub.Common.Constants;
-using Torritix.TechHub.InformationChannels;
 
 namespace Torritix.TechHub.Instrumentation.CollectionManager;
 
@@ -36,26 +23,13 @@ public sealed partial class CollectionManager
     /// Gets passed to the <see cref="CollectionManager"/>'s constructor, where we cast it
     /// back to a <see cref="Scheduler"/>.
     /// </summary>
-    public interface IScheduler : IPlugin;
+    public partial interface IScheduler : IPlugin;
 
     /// <summary>
     /// Provides scheduling capabilities for collection requests.
     /// </summary>
-    private sealed partial class Scheduler(
-        CollectionManager collectionManager,
-        IDtpLog log,
-        CancellationToken token)
-        : DebugExProperty(log), IScheduler, IDisposable
+    private sealed partial class Scheduler : DebugExProperty, IScheduler, IDisposable
     {
-        /// <summary>
-        /// Aggregator for incoming collection requests.
-        /// </summary>
-        private readonly CollectionManager _collectionManager = collectionManager;
-
-        private readonly IDtpLog _log = log;
-
-        private readonly CancellationToken _token = token;
-
         /// <summary>
         /// Removes collection requests for the specified client app id, for all datatypes.
         /// </summary>
@@ -111,23 +85,21 @@ public sealed partial class CollectionManager
 
             return;
 
-            // Removes the request key and stops the collection operations of all its client requests.
+            // Removes the client's request from the request key and stops it; the key and the other clients' requests stay.
             bool RemoveRequest(RequestKey k)
             {
-                if (!_collectionRequests.TryRemove(k, out Dictionary<ClientAppId, CollectionRequest>? clientRequests))
+                if (!_collectionRequests.TryGetValue(k, out Dictionary<ClientAppId, CollectionRequest>? clientRequests)
+                    || !clientRequests.Remove(clientAppId, out CollectionRequest? x))
                     return false;
 
-                clientRequests.Values.ForEach(x =>
+                try
                 {
-                    try
-                    {
-                        x.Stop();
-                    }
-                    catch (Exception ex)
-                    {
-                        _log.Warning($"Failed while disposing a collection request with id {x.RequestId}: {ex}");
-                    }
-                });
+                    x.Stop();
+                }
+                catch (Exception ex)
+                {
+                    _log.Warning($"Failed while disposing a collection request with id {x.RequestId}: {ex}");
+                }
 
                 return true;
             }

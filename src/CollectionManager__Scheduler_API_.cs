@@ -414,7 +414,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
             {
                 // The same text is used in the trace below and in the aggregated exception message
                 // at the end, so both describe the same request.
-                string requestSpecificMessage = BuildCollectTraceMessage(clientAppId, datatypeId, itemId);
+                string requestSpecificMessage = DescribeRequest(clientAppId, datatypeId, itemId);
                 _log.Trace($"Removing request(s) " + requestSpecificMessage);
 
                 // Create an aggregator that can be used to call '_Async methods.
