@@ -62,7 +62,15 @@ namespace Torritix.Client.Framework.Common
         void Stop();
     }
 
-    public sealed record AgentPluginInfo(Guid PluginGuid, string PluginName, Version PluginVersion);
+    public sealed record AgentPluginInfo(Guid PluginGuid, string PluginName, Version PluginVersion)
+    {
+        /// <summary>The identity that a plug-in class declares with its <see cref="DtpPluginAttribute"/>.</summary>
+        public static AgentPluginInfo Of(Type pluginType)
+        {
+            var attribute = pluginType.GetCustomAttribute<DtpPluginAttribute>()!;
+            return new AgentPluginInfo(attribute.Id, attribute.Name, pluginType.Assembly.GetName().Version!);
+        }
+    }
 
     public enum InitializationState { NotInitialized, Initialized, Failed }
 

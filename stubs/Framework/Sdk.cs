@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Nito.AsyncEx;
 using Torritix.Client.Framework.Common;
-using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Metadata;
@@ -420,11 +419,7 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.BaseClasses
         protected TMetadata? GetMetadata(DatatypeId datatypeId)
             => AvailableDatatypeMetadata.FirstOrDefault(m => m.DatatypeId == datatypeId);
 
-        public AgentPluginInfo GetAgentPluginInfo()
-        {
-            var attribute = GetType().GetCustomAttributes(typeof(DtpPluginAttribute), false).Cast<DtpPluginAttribute>().Single();
-            return new AgentPluginInfo(attribute.Id, attribute.Name, GetType().Assembly.GetName().Version!);
-        }
+        public AgentPluginInfo GetAgentPluginInfo() => AgentPluginInfo.Of(GetType());
 
         public virtual void Start()
             => InitializationStateChanged?.Invoke(this, new InitializationStateEventArgs(InitializationState.Initialized));
