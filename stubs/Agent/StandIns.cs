@@ -48,7 +48,7 @@ public sealed record SavedItem(DatatypeId DatatypeId, CollectionReason Reason, L
 [DtpPlugin("{2f2b6c6b-b306-4a6c-933a-71ac7ae1db30}", "Data Manager", "Stand-in: keeps the Collection Manager's data in one JSON file.")]
 public sealed class DataManagerStandIn : IAgentPlugin, IDataManager, IInitializationNotificationSupport
 {
-    private static readonly JsonSerializerSettings JsonSettings = new()
+    public static readonly JsonSerializerSettings JsonSettings = new()
     {
         Formatting = Formatting.Indented,
         Converters = { new StringEnumConverter(), new IdConverter() },
