@@ -1,7 +1,7 @@
 // Stand-in for a collector plug-in: a sample collector that owns four datatypes, one per trigger,
 // and collects each from the files of its own folder under the sysfs root, one item per file. The
 // event-driven one raises DatatypeValueChanged when one of its files changes and hands its files on
-// as secure filesystem items.
+// as secure filesystem items; once activated, it reports its files as changed.
 using System.Collections.Concurrent;
 using Torritix.Client.Framework.Agent;
 using Torritix.Client.Framework.Common;
@@ -96,9 +96,17 @@ public sealed class SampleCollector : ICollector
         return items;
     }
 
+    /// <summary>Once activated, the event-driven datatype reports each of its files as changed, so that they are collected.</summary>
     public Task OnActivateAsync(DatatypeId datatypeId, CancellationToken cancellationToken)
     {
         _active[datatypeId] = true;
+        if (_datatypes[datatypeId].Metadata.Trigger == CollectionTrigger.EventDriven && Directory.Exists(FolderOf(datatypeId)))
+        {
+            foreach (var path in Directory.EnumerateFiles(FolderOf(datatypeId)))
+            {
+                DatatypeValueChanged?.Invoke(this, new DatatypeValueChangedArg(datatypeId, new ItemId(Path.GetFileName(path))));
+            }
+        }
         return Task.CompletedTask;
     }
 
