@@ -71,6 +71,18 @@ public sealed class AgentFixture : IDisposable
     {
         Host?.Stop();
         Directory.Delete(SysfsRoot, true);
-        Directory.Delete(DataFolder, true);
+        // An event collection that was under way at the stop may still be saving.
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                Directory.Delete(DataFolder, true);
+                return;
+            }
+            catch (IOException) when (attempt < 30)
+            {
+                Thread.Sleep(100);
+            }
+        }
     }
 }

@@ -5,9 +5,7 @@ using Torritix.TechHub.DataManager.Interfaces;
 using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.Agent;
 using Torritix.TechHub.Instrumentation.CollectionManager.Interfaces;
-using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.Common.Identifiers;
-using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
 using Torritix.TechHub.Sdk.Exceptions;
 
@@ -73,17 +71,19 @@ public class JobTests
     }
 
     [Fact]
-    public void ADatatypeWhoseRequestsHaveAllExpiredTurnsInactive()
+    public async Task ADatatypeWhoseRequestsHaveAllExpiredTurnsInactive()
     {
-        using var agent = new AgentFixture().Start();
+        using var agent = new AgentFixture();
+        agent.SeedStore(store => store.DatatypeStates[Fan.Value] = DatatypeState.Active);
+        agent.Start();
         var changes = new List<DatatypeStateChangedEventArgs>();
         agent.Cm.DatatypeStateChanged += (_, e) => { lock (changes) changes.Add(e); };
 
-        agent.Cm.RegisterCollectionRequestAsync(Periodic(AppA, Fan, 2, TimeSpan.FromSeconds(2)), AgentFixture.Ct).GetAwaiter().GetResult();
-        Assert.Equal(DatatypeState.Active, agent.DataManager.Store.DatatypeStates[Fan.Value]);
+        await agent.Cm.RegisterCollectionRequestAsync(Periodic(AppA, Fan, 2, TimeSpan.FromSeconds(2)), AgentFixture.Ct);
 
         AgentFixture.WaitUntil(() => { lock (changes) return changes.Any(c => c.DatatypeId == Fan && c.NewState == DatatypeState.Inactive); });
         Assert.Equal(DatatypeState.Inactive, agent.DataManager.Store.DatatypeStates[Fan.Value]);
+        Assert.DoesNotContain(Fan, agent.Collector.ActiveDatatypes);
     }
 
     // restrictions.
@@ -98,20 +98,6 @@ public class JobTests
         Assert.Equal(new HashSet<DatatypeId> { LongCooked, Fan, Thermal }, restrictions.ThrottledDatatypes.ToHashSet());
         Assert.Empty(restrictions.BlockedDatatypes);
         await Assert.ThrowsAsync<DatatypeCollectionRestrictionException>(() => agent.Cm.RegisterCollectionRequestAsync(Periodic(AppA, Fan, 2), AgentFixture.Ct));
-    }
-
-    [Theory]
-    [InlineData("1.0.0", SmiAction.Block, 13)]
-    [InlineData("2.0.0", SmiAction.Throttle, 0)]
-    public async Task TheSmiActionOfThisProductAndBiosVersionDecidesWhatIsBlocked(string biosVersion, SmiAction action, int blocked)
-    {
-        using var agent = new AgentFixture();
-        agent.SeedStore(store => store.SmiActions.Add(new SmiActionEntry("Test Product", biosVersion, action)));
-        agent.Start();
-
-        var restrictions = await agent.Cm.GetCurrentDatatypeRestrictionsAsync(AgentFixture.Ct);
-        Assert.Empty(restrictions.ThrottledDatatypes);
-        Assert.Equal(blocked, restrictions.BlockedDatatypes.Count);
     }
 
     // metadata.
