@@ -108,8 +108,8 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
         /// <summary>The client app of the default requests of active long-cooked datatypes.</summary>
         private readonly ClientAppId _defaultAppId = new("CollectionManager.Default");
 
-        private CancellationTokenSource _tokenSource = new();
-        private InitializationNotificationSupport _notificationSupport = new();
+        private CancellationTokenSource _tokenSource = null!;
+        private InitializationNotificationSupport _notificationSupport = null!;
         private Scheduler? _scheduler;
         private bool _schedulerInitialized;
 
