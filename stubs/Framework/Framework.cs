@@ -72,14 +72,14 @@ namespace Torritix.Client.Framework.Common
         }
     }
 
-    public enum InitializationState { NotInitialized, Initialized, Failed }
+    public enum InitializationState { NotInitialized, Initialized }
 
     public sealed class InitializationStateEventArgs(InitializationState currentState) : EventArgs
     {
         public InitializationState CurrentState { get; } = currentState;
     }
 
-    public enum PluginResolution { LoadedOnly, LoadIfNeeded }
+    public enum PluginResolution { LoadedOnly }
 
     /// <summary>Compares agent plug-ins by their plug-in ID.</summary>
     public sealed class PluginIdComparer : IEqualityComparer<IAgentPlugin>
