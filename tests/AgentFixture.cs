@@ -3,6 +3,7 @@ using Torritix.TechHub.Agent;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Instrumentation.CollectionManager.Interfaces;
 using Torritix.TechHub.Plugins.SampleCollector;
+using Torritix.TechHub.Sdk.Common.Identifiers;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -54,6 +55,15 @@ public sealed class AgentFixture : IDisposable
         var store = new DataManagerStore();
         seed(store);
         File.WriteAllText(Path.Combine(DataFolder, "datamanager.json"), Newtonsoft.Json.JsonConvert.SerializeObject(store, DataManagerStandIn.JsonSettings));
+    }
+
+    /// <summary>The items of a datatype saved so far, read under the Data Manager's lock.</summary>
+    public List<SavedItem> Saved(DatatypeId datatypeId)
+    {
+        lock (DataManager.Store)
+        {
+            return DataManager.Store.CollectedItems.Where(i => i.DatatypeId == datatypeId).ToList();
+        }
     }
 
     /// <summary>Polls until the condition holds, or fails after the timeout.</summary>

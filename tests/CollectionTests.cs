@@ -14,14 +14,6 @@ public class CollectionTests
     private static readonly DatatypeId Epsa = new EpsaLog().Metadata.DatatypeId;
     private static readonly ClientAppId A = new("A"), B = new("B");
 
-    private static IEnumerable<SavedItem> Saved(AgentFixture agent, DatatypeId datatypeId)
-    {
-        lock (agent.DataManager.Store)
-        {
-            return agent.DataManager.Store.CollectedItems.Where(i => i.DatatypeId == datatypeId).ToList();
-        }
-    }
-
     [Fact]
     public async Task PeriodicRequestIsStoredCollectedEveryIntervalForItsAppsAndRemovedWhenItExpires()
     {
@@ -30,12 +22,12 @@ public class CollectionTests
         var id = await agent.Cm.RegisterCollectionRequestAsync(new CollectionRequestData(A, Fan, ItemId.All, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(4)), AgentFixture.Ct);
 
         Assert.Contains(agent.DataManager.Store.Requests, r => r.RequestId == id);
-        AgentFixture.WaitUntil(() => Saved(agent, Fan).Count() >= 2);
-        Assert.All(Saved(agent, Fan), i => Assert.Equal([A], i.AppIds));
+        AgentFixture.WaitUntil(() => agent.Saved(Fan).Count() >= 2);
+        Assert.All(agent.Saved(Fan), i => Assert.Equal([A], i.AppIds));
         AgentFixture.WaitUntil(() => agent.Cm.GetAllClientRequestsAsync(A, AgentFixture.Ct).Result.Count == 0);
-        var saved = Saved(agent, Fan).Count();
+        var saved = agent.Saved(Fan).Count();
         Thread.Sleep(2500);
-        Assert.Equal(saved, Saved(agent, Fan).Count());
+        Assert.Equal(saved, agent.Saved(Fan).Count());
     }
 
     [Theory]
@@ -68,14 +60,14 @@ public class CollectionTests
         using var agent = new AgentFixture().Start();
         await agent.Cm.RegisterCollectionRequestAsync(new CollectionRequestData(A, Fan, ItemId.All, TimeSpan.FromSeconds(2), Timeout.InfiniteTimeSpan), AgentFixture.Ct);
         await agent.Cm.RegisterCollectionRequestAsync(new CollectionRequestData(B, Fan, ItemId.All, TimeSpan.FromSeconds(3), Timeout.InfiniteTimeSpan), AgentFixture.Ct);
-        AgentFixture.WaitUntil(() => Saved(agent, Fan).Any());
+        AgentFixture.WaitUntil(() => agent.Saved(Fan).Any());
 
         await agent.Cm.CancelClientRequestAsync(A, Fan, ItemId.All, AgentFixture.Ct);
 
         await Assert.ThrowsAsync<DtpException>(() => agent.Cm.GetClientRequestAsync(A, Fan, ItemId.All, AgentFixture.Ct));
         Assert.Equal(B, (await agent.Cm.GetClientRequestAsync(B, Fan, ItemId.All, AgentFixture.Ct)).ClientAppId);
-        var saved = Saved(agent, Fan).Count();
-        AgentFixture.WaitUntil(() => Saved(agent, Fan).Skip(saved).Any(i => i.AppIds.SequenceEqual([B])));
+        var saved = agent.Saved(Fan).Count();
+        AgentFixture.WaitUntil(() => agent.Saved(Fan).Skip(saved).Any(i => i.AppIds.SequenceEqual([B])));
     }
 
     [Fact]
@@ -89,7 +81,7 @@ public class CollectionTests
 
         Assert.Equal("fan1_input", Assert.Single(items).ItemId.Value);
         Assert.Same(items, cached);
-        Assert.Equal("1200", (string?)Assert.Single(Saved(agent, Fan)).Item["Value"]);
+        Assert.Equal("1200", (string?)Assert.Single(agent.Saved(Fan)).Item["Value"]);
     }
 
     [Fact]
@@ -98,11 +90,11 @@ public class CollectionTests
         using var agent = new AgentFixture().Start();
 
         // epsa.log was reported as the collector was activated, before the scheduler was up.
-        AgentFixture.WaitUntil(() => Saved(agent, Epsa).Any(i => (string?)i.Item["ItemId"] == "epsa.log"));
+        AgentFixture.WaitUntil(() => agent.Saved(Epsa).Any(i => (string?)i.Item["ItemId"] == "epsa.log"));
         agent.WriteFile("firmware/epsa/crash.log", "fan failure");
 
-        AgentFixture.WaitUntil(() => Saved(agent, Epsa).Any(i => (string?)i.Item["ItemId"] == "crash.log"));
-        Assert.All(Saved(agent, Epsa), i => Assert.Equal([new ClientAppId("CollectionManager.Event")], i.AppIds));
+        AgentFixture.WaitUntil(() => agent.Saved(Epsa).Any(i => (string?)i.Item["ItemId"] == "crash.log"));
+        Assert.All(agent.Saved(Epsa), i => Assert.Equal([new ClientAppId("CollectionManager.Event")], i.AppIds));
         AgentFixture.WaitUntil(() => Directory.GetFiles(Path.Combine(agent.DataFolder, "securefiles"), "*-crash.log").Length > 0);
     }
 
@@ -123,6 +115,6 @@ public class CollectionTests
         agent.WriteFile("firmware/epsa/crash.log", "fan failure");
         Thread.Sleep(1500);
 
-        Assert.DoesNotContain(Saved(agent, Epsa), i => (string?)i.Item["ItemId"] == "crash.log");
+        Assert.DoesNotContain(agent.Saved(Epsa), i => (string?)i.Item["ItemId"] == "crash.log");
     }
 }

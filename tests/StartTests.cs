@@ -20,7 +20,7 @@ public class StartTests
 
         var defaultRequest = await agent.Cm.GetClientRequestAsync(new ClientAppId("CollectionManager.Default"), longCooked, ItemId.All, AgentFixture.Ct);
         Assert.Equal(TimeSpan.FromSeconds(3), defaultRequest.Interval);
-        AgentFixture.WaitUntil(() => agent.DataManager.Store.CollectedItems.Any(i => i.DatatypeId == longCooked));
+        AgentFixture.WaitUntil(() => agent.Saved(longCooked).Any());
     }
 
     [Fact]
@@ -39,13 +39,13 @@ public class StartTests
     {
         using var agent = new AgentFixture().Start();
         var longCooked = new BatteryDynamicData().Metadata.DatatypeId;
-        AgentFixture.WaitUntil(() => agent.DataManager.Store.CollectedItems.Any(i => i.DatatypeId == longCooked));
+        AgentFixture.WaitUntil(() => agent.Saved(longCooked).Any());
 
         agent.Host.Stop();
         Thread.Sleep(500);
-        var saved = agent.DataManager.Store.CollectedItems.Count;
+        var saved = agent.Saved(longCooked).Count;
         Thread.Sleep(3500);
 
-        Assert.Equal(saved, agent.DataManager.Store.CollectedItems.Count);
+        Assert.Equal(saved, agent.Saved(longCooked).Count);
     }
 }

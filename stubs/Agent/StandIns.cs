@@ -55,7 +55,6 @@ public sealed class DataManagerStandIn : IAgentPlugin, IDataManager, IInitializa
     };
 
     private readonly InitializationNotificationSupport _initialization = new();
-    private readonly Lock _gate = new();
     private string _path = "";
 
     public DataManagerStore Store { get; private set; } = new();
@@ -80,7 +79,7 @@ public sealed class DataManagerStandIn : IAgentPlugin, IDataManager, IInitializa
 
     private T Change<T>(Func<DataManagerStore, T> change)
     {
-        lock (_gate)
+        lock (Store)
         {
             var result = change(Store);
             File.WriteAllText(_path, JsonConvert.SerializeObject(Store, JsonSettings));
@@ -90,7 +89,7 @@ public sealed class DataManagerStandIn : IAgentPlugin, IDataManager, IInitializa
 
     private T Read<T>(Func<DataManagerStore, T> read)
     {
-        lock (_gate)
+        lock (Store)
         {
             return read(Store);
         }
