@@ -206,7 +206,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
         /// and stays in the store for when its collector is here.
         /// </summary>
         private bool IsRequestByUserAppAndNotResident(CollectionRequestData request)
-            => request.ClientAppId == ClientAppId.User && GetMetadata(request.DatatypeId) is null;
+            => request.ClientAppId == ClientAppId.User && !StartedPlugins.Any(p => p.GetSupportedDatatypes().Contains(request.DatatypeId));
 
         /// <summary>
         /// Whether a datatype is outside the bootstrap: no collector started at this start owns it,

@@ -15,8 +15,8 @@ public sealed class AgentHost
 {
     public AgentHost(IReadOnlyDictionary<string, string> settings)
     {
-        var level = Enum.Parse<DtpLogLevel>(settings.GetValueOrDefault("LogLevel", "Info"), ignoreCase: true);
-        Log = new DtpLog("Agent", level);
+        DtpLog.DefaultLevel = Enum.Parse<DtpLogLevel>(settings.GetValueOrDefault("LogLevel", "Info"), ignoreCase: true);
+        Log = new DtpLog("Agent");
         AgentInstance.Current = new AgentInstance(Log, settings);
     }
 

@@ -130,14 +130,20 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Logging
         IDtpLog Error(DatatypeId datatypeId, Exception exception, string message) => Write(DtpLogLevel.Error, datatypeId, exception, message);
     }
 
-    /// <summary>Writes log lines at or above a level to a writer (standard error by default).</summary>
-    public sealed class DtpLog(string name, DtpLogLevel minimumLevel = DtpLogLevel.Info, TextWriter? writer = null) : IDtpLog
+    /// <summary>
+    /// Writes log lines at or above a level (the host's <see cref="DefaultLevel"/> unless given) to a
+    /// writer (standard error by default).
+    /// </summary>
+    public sealed class DtpLog(string name, DtpLogLevel? level = null, TextWriter? writer = null) : IDtpLog
     {
+        public static DtpLogLevel DefaultLevel { get; set; } = DtpLogLevel.Info;
+
+        private readonly DtpLogLevel _minimumLevel = level ?? DefaultLevel;
         private readonly TextWriter _writer = writer ?? Console.Error;
 
         public IDtpLog Write(DtpLogLevel level, DatatypeId? datatypeId, Exception? exception, string? message)
         {
-            if (level >= minimumLevel)
+            if (level >= _minimumLevel)
             {
                 var about = datatypeId == null ? "" : $" [{datatypeId}]";
                 var line = $"{DateTime.Now:HH:mm:ss.fff} {level,-7} {name}{about}: {message}{(exception == null ? "" : " " + exception)}";
