@@ -129,7 +129,8 @@ public sealed class DataManagerStandIn : IAgentPlugin, IDataManager, IInitializa
 
     public Task SaveCollectionDatatypeAsync(DatatypeId datatypeId, IEnumerable<ItemAndAppIds<ICollectionDatatypeItem>> items, CollectionReason reason, CancellationToken cancellationToken)
     {
-        var saved = items.Select(i => new SavedItem(datatypeId, reason, i.AppIds.ToList(), JObject.FromObject(i.Item, JsonSerializer.Create(JsonSettings)))).ToList();
+        var serializer = JsonSerializer.Create(JsonSettings);
+        var saved = items.Select(i => new SavedItem(datatypeId, reason, i.AppIds.ToList(), JObject.FromObject(i.Item, serializer))).ToList();
         Change(s => { s.CollectedItems.AddRange(saved); return true; });
         foreach (var item in saved)
         {
