@@ -187,6 +187,7 @@ public partial class CollectionManager
 
             if (disposing)
             {
+                Task fulfillment = _requestFulfillment ?? Task.CompletedTask;
                 try
                 {
                     Cancel();
@@ -195,8 +196,12 @@ public partial class CollectionManager
                 }
                 finally
                 {
-                    _tokenSource?.Dispose();
-                    _tokenSource = null!;
+                    // The collection loop reads the token source until it ends, so it is let go only then.
+                    fulfillment.ContinueWith(_ =>
+                    {
+                        _tokenSource?.Dispose();
+                        _tokenSource = null!;
+                    }, TaskScheduler.Default);
                 }
             }
 

@@ -57,6 +57,9 @@ public class CollectionTests
     [Fact]
     public async Task CancelledRequestStopsWhileAnotherClientsRequestForTheSameDatatypeGoesOn()
     {
+        var faults = new List<Exception>();
+        EventHandler<UnobservedTaskExceptionEventArgs> onFault = (_, e) => { lock (faults) faults.Add(e.Exception); };
+        TaskScheduler.UnobservedTaskException += onFault;
         using var agent = new AgentFixture().Start();
         await agent.Cm.RegisterCollectionRequestAsync(new CollectionRequestData(A, Fan, ItemId.All, TimeSpan.FromSeconds(2), Timeout.InfiniteTimeSpan), AgentFixture.Ct);
         await agent.Cm.RegisterCollectionRequestAsync(new CollectionRequestData(B, Fan, ItemId.All, TimeSpan.FromSeconds(3), Timeout.InfiniteTimeSpan), AgentFixture.Ct);
@@ -68,6 +71,12 @@ public class CollectionTests
         Assert.Equal(B, (await agent.Cm.GetClientRequestAsync(B, Fan, ItemId.All, AgentFixture.Ct)).ClientAppId);
         var saved = agent.Saved(Fan).Count();
         AgentFixture.WaitUntil(() => agent.Saved(Fan).Skip(saved).Any(i => i.AppIds.SequenceEqual([B])));
+
+        // The cancelled collection loop ended cleanly: no task of it was left faulted.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        TaskScheduler.UnobservedTaskException -= onFault;
+        Assert.Empty(faults);
     }
 
     [Fact]
