@@ -291,7 +291,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                                 keyValuePair => keyValuePair.Value);
 
                         // Promote a new, highest priority (i.e. shortest interval), collection request.
-                        activeRequestCandidate = allRequestsForDatatypeItemId
+                        activeRequestCandidate = _collectionRequests[requestKey]
                             .OrderBy(kvp => kvp.Value.Interval)
                             .FirstOrDefault().Value;
                     }

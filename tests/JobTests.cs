@@ -144,6 +144,19 @@ public class JobTests
         Assert.Contains(agent.DataManager.Store.Requests, r => r.RequestId == persisted.RequestId);
     }
 
+    [Fact]
+    public void APersistedRequestThatHasAlreadyExpiredIsNotCollected()
+    {
+        using var agent = new AgentFixture();
+        var received = DateTimeOffset.UtcNow.AddMinutes(-1);
+        agent.SeedStore(store => store.Requests.Add(new CollectionRequestData(AppA, Fan, ItemId.All, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10))
+            { Received = received, Expires = received.AddSeconds(10) }));
+        agent.Start();
+
+        Thread.Sleep(3000);
+        Assert.Empty(agent.Saved(Fan));
+    }
+
     [Theory]
     [InlineData("User", true)]
     [InlineData("B", false)]
