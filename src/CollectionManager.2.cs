@@ -184,7 +184,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                 {
                     try
                     {
-                        sw.Start();
+                        sw.Restart();
 
                         // Add the already scheduled collections to the tasks queue
                         var now = DateTimeOffset.UtcNow;

@@ -356,7 +356,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                     }
                     catch (Exception ex)
                     {
-                        _log.Error($"Failed to fulfill the event-based request for datatype {e.DatatypeId}").Debug(ex, $"Fulfilling the event-based request for datatype {e.DatatypeId}");
+                        _log.Error($"Failed to fulfill the event-based request for datatype {id}").Debug(ex, $"Fulfilling the event-based request for datatype {id}");
                     }
                     finally
                     {
@@ -489,7 +489,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 			}
 			if (GetMetadata(datatypeId) is not { } metadata)
 			{
-				throw new ArgumentException($"No metadata corresponds to id {nameof(datatypeId)}", nameof(datatypeId));
+				throw new ArgumentException($"No metadata corresponds to id {datatypeId}", nameof(datatypeId));
 			}
 
             // Get the previous state

@@ -74,7 +74,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                 DatatypeId datatypeId, ItemId itemId,
                 CancellationToken ct)
             {
-                using (await _activeCollectionOperationsAccess.AcquireAsync(datatypeId, ct))
+                using (await _activeCollectionRequestsAccess.AcquireAsync(datatypeId ?? AnyDatatype, ct))
                 {
                     // Remove all collection requests for {datatypeId, clientAppId, itemId}
                     if (clientAppId != null && datatypeId != null)

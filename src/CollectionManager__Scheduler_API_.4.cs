@@ -168,7 +168,7 @@ public sealed partial class CollectionManager
             DatatypeId datatypeId,
             ItemId itemId)
         {
-            return _collectionRequests.TryGetValue(new RequestKey(datatypeId, itemId), out Dictionary<ClientAppId, CollectionRequest>? value) ? value.Keys.Concat(GetAllSectionRequests()) : GetAllSectionRequests();
+            return itemId.IsSpecific && _collectionRequests.TryGetValue(new RequestKey(datatypeId, itemId), out Dictionary<ClientAppId, CollectionRequest>? value) ? value.Keys.Concat(GetAllSectionRequests()) : GetAllSectionRequests();
 
             IEnumerable<ClientAppId> GetAllSectionRequests()
             {
