@@ -57,6 +57,9 @@ public class CollectionTests
     [Fact]
     public async Task CancelledRequestStopsWhileAnotherClientsRequestForTheSameDatatypeGoesOn()
     {
+        // Tasks that earlier agents left faulted at their stop are let go first; only this run's count.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         var faults = new List<Exception>();
         EventHandler<UnobservedTaskExceptionEventArgs> onFault = (_, e) => { lock (faults) faults.Add(e.Exception); };
         TaskScheduler.UnobservedTaskException += onFault;
