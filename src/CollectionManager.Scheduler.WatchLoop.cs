@@ -22,16 +22,12 @@ using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Metadata;
 using System.Linq;
 using System.Threading;
-using System.Collections.Generic;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
-using System.Collections.Concurrent;
 using Torritix.TechHub.Common.Utilities.Extensions;
-using System.Threading.Tasks;
 using System.Diagnostics;
 using Torritix.TechHub.Sdk.Common.Utilities.Concurrency;
 using Torritix.TechHub.Sdk.Exceptions;
-using System.Collections.Generic;
 
 namespace Torritix.TechHub.Instrumentation.CollectionManager
 {
