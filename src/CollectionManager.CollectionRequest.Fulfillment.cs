@@ -145,7 +145,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 			}
 
 			private static ICollector GetCollector(CollectionManager collectionManager, ICollectionDatatypeMetadata metadata) {
-				return (ICollector)collectionManager?.StartedPlugins?.Cast<IAgentPlugin>()
+				return collectionManager?.StartedPlugins?
 					        .FirstOrDefault(collector => collector?.GetAgentPluginInfo()?.PluginGuid == metadata.PluginId)
 				       ?? throw new ArgumentException($"No plugin owning datatype ID {metadata.DatatypeId} could be found.", nameof(metadata));
 			}

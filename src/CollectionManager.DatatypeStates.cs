@@ -348,9 +348,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
         /// <remarks>The instrumentation data manager is where this collection manager obtains its settings so it can run</remarks>
         private async Task OnInstrumentationDataManagerInitializedAsync()
         {
-            var retentionDuration = await _instrumentationDm!.GetRetentionDurationAsync();
-
-            _retentionDuration = retentionDuration;
+            _retentionDuration = await _instrumentationDm!.GetRetentionDurationAsync();
 
             InitializePluginState(StartPlugins());
 

@@ -296,7 +296,6 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
             var id = e.DatatypeId;
             var itemId = e.ItemId;
             var name = DatatypeNameResolver.GetName(e.DatatypeId);
-            var eventAppId = _eventAppId;
 
             try
             {
@@ -333,7 +332,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                     CollectionRequest? request = null;
                     try
                     {
-                        request = new CollectionRequest(this, new CollectionRequestData(eventAppId, id, itemId, CollectionReason.EventTriggered));
+                        request = new CollectionRequest(this, new CollectionRequestData(_eventAppId, id, itemId, CollectionReason.EventTriggered));
 
                         _log.Trace($"{nameof(OnDatatypeValueChanged)}: Fulfilling client app {request.ClientAppId} request for {request.DatatypeMetadata.Name}...");
                         await request.FulfillAsync(_tokenSource.Token);
@@ -344,7 +343,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                         // Do not throw the exception since we re-try every time which may successfully read the value as the value may not be static or exposed to us without admin privileges
                         try
                         {
-							await _scheduler!.RemoveRequestsAsync(eventAppId, id, ItemId.All, _tokenSource.Token);
+							await _scheduler!.RemoveRequestsAsync(_eventAppId, id, ItemId.All, _tokenSource.Token);
 							_log.Error(id, "Not applicable for collection. Request removed.");
                         }
                         catch (Exception ex)
@@ -372,7 +371,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 
 		private async Task<CollectionRequestId> RegisterCollectionRequestInternalAsync(CollectionRequestData collectionRequest, DatabaseBehavior behavior, CancellationToken cancellationToken)
         {
-            if ((object)_instrumentationDm == null)
+            if (_instrumentationDm == null)
             {
                 throw new PluginNotReadyException($"The Data Manager dependency has not been initialized yet");
             }

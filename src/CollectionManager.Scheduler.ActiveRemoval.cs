@@ -147,11 +147,8 @@ public sealed partial class CollectionManager :
                 return;
             }
 
-            foreach ( var o in opsToRemove )
+            foreach ( var (requestKey, collectionOperation) in opsToRemove )
             {
-                var requestKey = o.Key;
-                var collectionOperation = o.Value;
-
                 if ( !_activeCollectionOperations.TryRemove(requestKey, out _) )
                 {
                     _log.Error("Failed to remove an active operation");
@@ -169,11 +166,8 @@ public sealed partial class CollectionManager :
 
             if (opsToRemove != default  &&  opsToRemove.Any())
             {
-                foreach ( var o in opsToRemove )
+                foreach ( var (requestKey, collectionOperation) in opsToRemove )
                 {
-                    var requestKey = o.Key;
-                    var collectionOperation = o.Value;
-
                     if ( !_activeCollectionOperations.TryRemove(requestKey, out _) )
                     {
                         _log.Error("Failed to remove an active operation");

@@ -89,7 +89,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                         // running.
                         if (_activeCollectionOperations.ContainsKey(key) && _activeCollectionOperations[key].Request.RequestId == requestId)
                         {
-                            _activeCollectionOperations[new RequestKey(cr)].Dispose();
+                            _activeCollectionOperations[key].Dispose();
                         }
                     }
 
@@ -159,12 +159,11 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
             /// </summary>
             public List<CollectionRequest> GetAllClientRequests(ClientAppId clientAppId, CancellationToken cancellationToken)
             {
-                var requests = _collectionRequests
+                return _collectionRequests
                     .Select(kvp => kvp.Value)
                     .Where(kvp => kvp.ContainsKey(clientAppId))
                     .Select(kvp => kvp[clientAppId])
                     .ToList();
-                return requests;
             }
 
             // background task to asynchronously update the scheduler queues. This includes starting CollectionOperations
