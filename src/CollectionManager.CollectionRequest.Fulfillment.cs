@@ -151,8 +151,8 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 			}
 
 			private void ValidateTemporalParams(ICollectionDatatypeMetadata metadata, TimeSpan interval, TimeSpan duration, TimeSpan maximumInterval) {
-				if (interval < MimimumCollectionInterval) {
-					throw new InvalidIntervalException($"The specified collection interval {interval} is shorter than {MimimumCollectionInterval} second(s).");
+				if (interval < MinimumCollectionInterval) {
+					throw new InvalidIntervalException($"The specified collection interval {interval} is shorter than {MinimumCollectionInterval} second(s).");
 				}
 
 				if (interval > maximumInterval)
@@ -160,8 +160,8 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
 					Log.Warning(metadata.DatatypeId, $"The request interval is too big ({interval} > {maximumInterval}) so it will only collect once.");
 				}
 
-				if (duration < MimimumCollectionDuration && duration != Timeout.InfiniteTimeSpan) {
-					throw new InvalidIntervalException($"The requested collection duration {duration} is shorter than {MimimumCollectionDuration} second(s).");
+				if (duration < MinimumCollectionDuration && duration != Timeout.InfiniteTimeSpan) {
+					throw new InvalidIntervalException($"The requested collection duration {duration} is shorter than {MinimumCollectionDuration} second(s).");
 				}
 
 				var shortestCollectionInterval = CollectionManager.GetShortestCollectionIntervalAsync(metadata.DatatypeId, CancellationToken.None).GetAwaiter().GetResult();

@@ -52,9 +52,9 @@ public partial class CollectionManager
         /// you pass in a value 1 millisecond lower than <see cref="Timeout.Infinite"/> or
         /// <see cref="Timeout.InfiniteTimeSpan"/>.
         /// </summary>
-        private readonly TimeSpan MimimumCollectionInterval = TimeSpan.FromSeconds(1);
+        private readonly TimeSpan MinimumCollectionInterval = TimeSpan.FromSeconds(1);
 
-        private readonly TimeSpan MimimumCollectionDuration = TimeSpan.FromSeconds(1);
+        private readonly TimeSpan MinimumCollectionDuration = TimeSpan.FromSeconds(1);
 
         private Task _expirationTask;
 

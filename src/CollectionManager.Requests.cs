@@ -49,10 +49,10 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
             // search datatypes that appear multiple times
             var possibleDuplicateDatatypes = datatypeMetadata
                 .GroupBy(metadata => metadata.DatatypeId)
-                .Where(tags => tags.Count() > 1);
+                .Where(group => group.Count() > 1);
 
             // return if the plugins want to own the same datatype
-            var duplicateDatatypes = possibleDuplicateDatatypes?.Select(grp => grp.Key).ToList();
+            var duplicateDatatypes = possibleDuplicateDatatypes?.Select(group => group.Key).ToList();
             if (duplicateDatatypes is { } && duplicateDatatypes.Any())
             {
                 // build the faulty plugins names

@@ -124,21 +124,21 @@ public sealed partial class CollectionManager :
 
         private void HandleRemoveCollectionOperations(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId)
         {
-            Func<KeyValuePair<RequestKey, CollectionOperation>, bool> func = null;
+            Func<KeyValuePair<RequestKey, CollectionOperation>, bool> isOperationToRemove = null;
 
             if (itemId.IsAll)
             {
-                func = kvp => kvp.Key.DatatypeId == datatypeId
+                isOperationToRemove = kvp => kvp.Key.DatatypeId == datatypeId
                            && kvp.Value.Request.ClientAppId == clientAppId;
             }
             else
             {
-                func = kvp => kvp.Key.DatatypeId == datatypeId
+                isOperationToRemove = kvp => kvp.Key.DatatypeId == datatypeId
                            && kvp.Value.Request.ClientAppId == clientAppId
                            && kvp.Value.Request.ItemId == itemId;
             }
 
-            var opsToRemove = _activeCollectionOperations.Where(func)
+            var opsToRemove = _activeCollectionOperations.Where(isOperationToRemove)
                                                          .Select(kvp => (kvp.Key, kvp.Value));
 
             if (opsToRemove == default  ||  !opsToRemove.Any())
@@ -179,9 +179,9 @@ public sealed partial class CollectionManager :
             }
         }
 
-        private void HandleRemoveCollectionOperations(DatatypeId datatype, ItemId item)
+        private void HandleRemoveCollectionOperations(DatatypeId datatypeId, ItemId itemId)
         {
-            var key = new RequestKey(datatype, item);
+            var key = new RequestKey(datatypeId, itemId);
 
             if ( _activeCollectionOperations.TryGetValue(key, out var op)  &&  op != null )
             {

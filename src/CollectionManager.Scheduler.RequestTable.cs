@@ -168,9 +168,9 @@ public sealed partial class CollectionManager
             DatatypeId datatypeId,
             ItemId itemId)
         {
-            return itemId.IsSpecific && _collectionRequests.TryGetValue(new RequestKey(datatypeId, itemId), out Dictionary<ClientAppId, CollectionRequest>? value) ? value.Keys.Concat(GetAllSectionRequests()) : GetAllSectionRequests();
+            return itemId.IsSpecific && _collectionRequests.TryGetValue(new RequestKey(datatypeId, itemId), out Dictionary<ClientAppId, CollectionRequest>? value) ? value.Keys.Concat(GetAllItemsClientAppIds()) : GetAllItemsClientAppIds();
 
-            IEnumerable<ClientAppId> GetAllSectionRequests()
+            IEnumerable<ClientAppId> GetAllItemsClientAppIds()
             {
                 return _collectionRequests.TryGetValue(new RequestKey(datatypeId, ItemId.All), out Dictionary<ClientAppId, CollectionRequest>? value) ? value.Keys : [];
             }

@@ -98,7 +98,7 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
         /// <summary>
         /// The values that identify a collection request: the client app, the datatype and the item.
         /// </summary>
-        private record CollectionRequestArguments(ClientAppId ClientAppId, DatatypeId DatatypeId, ItemId itemId);
+        private record CollectionRequestArguments(ClientAppId ClientAppId, DatatypeId DatatypeId, ItemId ItemId);
 
         private readonly IDtpLog _log = new DtpLog(nameof(CollectionManager));
 

@@ -152,8 +152,8 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                     // only in this branch.
                     DatatypeId batteryAnalyticsDataId = new BatteryAnalyticsData().Metadata.DatatypeId;
                     DatatypeId batteryStaticDataId = new BatteryStaticData().Metadata.DatatypeId;
-                    DatatypeId biosBiosLogId = new BiosLedBiosLog().Metadata.DatatypeId;
-                    DatatypeId cablesDataId = new CableInfo().Metadata.DatatypeId;
+                    DatatypeId biosLedBiosLogId = new BiosLedBiosLog().Metadata.DatatypeId;
+                    DatatypeId cableInfoId = new CableInfo().Metadata.DatatypeId;
                     DatatypeId chargerDynamicInfoId = new ChargerDynamicInfo().Metadata.DatatypeId;
                     DatatypeId chargerStaticInfoId = new ChargerStaticInfo().Metadata.DatatypeId;
                     DatatypeId epsaLogId = new EpsaLog().Metadata.DatatypeId;
@@ -168,8 +168,8 @@ namespace Torritix.TechHub.Instrumentation.CollectionManager
                         batteryAnalyticsDataId,
                         batteryDynamicDataId,
                         batteryStaticDataId,
-                        biosBiosLogId,
-                        cablesDataId,
+                        biosLedBiosLogId,
+                        cableInfoId,
                         chargerDynamicInfoId,
                         chargerStaticInfoId,
                         epsaLogId,
